@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using Microsoft.Extensions.Logging;
+
+namespace Orion.Services.Telemetry;
+
+/// <summary>
+/// Service for tracking workflow metrics, performance, and errors
+/// </summary>
+public class WorkflowMetricsService : IWorkflowMetricsService
+{
+    private readonly ILogger<WorkflowMetricsService> _logger;
+    private readonly ActivitySource _activitySource;
+
+    public WorkflowMetricsService(ILogger<WorkflowMetricsService> logger)
+    {
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        _activitySource = new ActivitySource("Orion.WorkflowMetrics");
+    }
+    
+    public void RecordWorkflowStart(string workflowId, string workflowDefinitionId, string tenantId)
+    {
+        using var activity = _activitySource.StartActivity("Workflow.Start", ActivityKind.Server);
+        activity?.SetTag("workflow.id", workflowId);
+        activity?.SetTag("workflow.definitionId", workflowDefinitionId);
+        activity?.SetTag("tenant.id", tenantId);
+        
+        _logger.LogInformation("Workflow {WorkflowId} started", workflowId);
+    }
+
+    public void RecordWorkflowCompletion(
+        string workflowId,
+        Common.Workflows.Enums.WorkflowStatus status,
+        TimeSpan duration,
+        int stepsExecuted,
+        string? errorMessage = null)
+    {
+        _logger.LogInformation(
+            "Workflow {WorkflowId} completed: {Status} in {Duration}s",
+            workflowId, status, duration.TotalSeconds);
+    }
+
+    public void RecordStateTransition(string workflowId, string fromState, string toState, string? triggeredBy)
+    {
+        _logger.LogDebug(
+            "Workflow {WorkflowId}: {FromState} -> {ToState}",
+            workflowId, fromState, toState);
+    }
+    
+    public void RecordJobExecution(
+        string jobId,
+        string workflowId,
+        string jobType,
+        Common.Jobs.Enums.JobStatus status,
+        TimeSpan duration,
+        string? errorMessage = null)
+    {
+        _logger.LogDebug(
+            "Job {JobId} completed: {Status}",
+            jobId, status);
+    }
+
+    public void RecordUsageMetric(string tenantId, string metricName, long value, Dictionary<string, string>? tags = null)
+    {
+        _logger.LogDebug("Usage: {Metric} = {Value} (tenant: {Tenant})", metricName, value, tenantId);
+    }
+
+    public Task<WorkflowPerformanceSummary> GetPerformanceSummaryAsync(DateTime startDate, DateTime endDate, string? tenantId = null)
+    {
+        return Task.FromResult(new WorkflowPerformanceSummary());
+    }
+
+    public void RecordError(string workflowId, string errorType, string errorMessage, string? stackTrace = null, Dictionary<string, string>? context = null)
+    {
+        _logger.LogError(
+            "Workflow {WorkflowId} error: {ErrorType} - {Message}",
+            workflowId, errorType, errorMessage);
+    }
+}
+
+/// <summary>
+/// Performance summary for workflows
+/// </summary>
+public class WorkflowPerformanceSummary
+{
+    public int TotalWorkflows { get; set; }
+    public int CompletedWorkflows { get; set; }
+    public int FailedWorkflows { get; set; }
+    public TimeSpan AverageDuration { get; set; }
+}

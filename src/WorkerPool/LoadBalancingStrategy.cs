@@ -1,0 +1,10 @@
+namespace Orion.Services.WorkerPool;
+
+public enum LoadBalancingStrategy
+{
+    RoundRobin,
+    LeastRecentlyUsed,
+    Random,
+    LoadBased,
+    WeightedPerformance
+}

@@ -1,0 +1,8 @@
+namespace Orion.Services.WorkflowParsing;
+
+public enum WorkflowInputType
+{
+    Unknown,
+    NaturalLanguage,
+    Dsl
+}
