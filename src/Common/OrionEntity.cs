@@ -1,0 +1,16 @@
+using OElite;
+
+namespace Orion.Common;
+
+/// <summary>
+/// Fields every stored document shares: its id and the tenant, application and namespace that own it.
+/// </summary>
+public abstract class OrionEntity
+{
+    public DbObjectId Id { get; set; }
+    public DbObjectId? OwnerTenantId { get; set; }
+    public DbObjectId? OwnerApplicationId { get; set; }
+    public string? Namespace { get; set; }
+    public DateTime CreatedOnUtc { get; set; } = DateTime.UtcNow;
+    public DateTime UpdatedOnUtc { get; set; } = DateTime.UtcNow;
+}

@@ -1,0 +1,12 @@
+namespace Orion.Common.Workflows.Enums;
+
+public enum WorkflowStatus
+{
+    Pending,
+    Running,
+    Waiting,
+    Paused,
+    Completed,
+    Failed,
+    Cancelled
+}

@@ -1,0 +1,48 @@
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Orion.Common;
+using Orion.Common.Interfaces;
+using Orion.Data.Extensions;
+using Orion.Services.Authentication;
+using Orion.Services.Interfaces;
+using Orion.Services.Jobs;
+using Orion.Services.Monitoring;
+using Orion.Services.Security;
+using StackExchange.Redis;
+
+namespace Orion.Services;
+
+public static class OrionServiceCollectionExtensions
+{
+    /// <summary>
+    /// The program's wiring: the data layer, the caller's context, data protection, Redis and every
+    /// service under its interface.
+    /// </summary>
+    public static IServiceCollection AddOrionServices(this IServiceCollection services, IConfiguration configuration)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(configuration);
+
+        services.AddOrionData();
+        services.AddDataProtection();
+
+        services.AddScoped<CallerContext>();
+        services.AddScoped<ITenantContext>(sp => sp.GetRequiredService<CallerContext>());
+        services.AddScoped<IApplicationContext>(sp => sp.GetRequiredService<CallerContext>());
+        services.AddScoped<IUserContext>(sp => sp.GetRequiredService<CallerContext>());
+
+        services.AddSingleton<IConnectionMultiplexer>(_ =>
+            ConnectionMultiplexer.Connect(configuration["Redis:ConnectionString"] ?? "localhost:6379,abortConnect=false"));
+
+        services.AddSingleton<IJwtKeyService, JwtKeyService>();
+        services.AddSingleton<IApiClientAuthenticationService, ApiClientAuthenticationService>();
+        services.AddScoped<IAuditService, AuditService>();
+        services.AddScoped<IMFAEnforcementService, MFAEnforcementService>();
+        services.AddScoped<IMonitorCheckService, MonitorCheckService>();
+        services.AddScoped<INotificationService, NotificationService>();
+
+        services.AddHostedService<ScheduledJobExecutionService>();
+        return services;
+    }
+}

@@ -1,0 +1,6 @@
+using Microsoft.Extensions.Hosting;
+using Orion.Services;
+
+var builder = Host.CreateApplicationBuilder(args);
+builder.Services.AddOrionServices(builder.Configuration);
+await builder.Build().RunAsync();
