@@ -9,6 +9,9 @@ using Orion.Services.Interfaces;
 using Orion.Services.Jobs;
 using Orion.Services.Monitoring;
 using Orion.Services.Security;
+using Orion.Services.TaskComposition;
+using Orion.Services.Telemetry;
+using Orion.Services.Workflows;
 using StackExchange.Redis;
 
 namespace Orion.Services;
@@ -42,6 +45,10 @@ public static class OrionServiceCollectionExtensions
         services.AddScoped<IMonitorCheckService, MonitorCheckService>();
         services.AddScoped<INotificationService, NotificationService>();
 
+        services.AddSingleton<IWorkflowMetricsService, WorkflowMetricsService>();
+        services.AddScoped<IJobOrchestrator, JobOrchestrator>();
+        services.AddScoped<IWorkflowOrchestrator, WorkflowOrchestrator>();
+        services.AddScoped<ITaskComposition, TaskCompositionService>();
         services.AddHostedService<ScheduledJobExecutionService>();
         return services;
     }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 
@@ -10,6 +11,7 @@ public class WorkflowMetricsService : IWorkflowMetricsService
 {
     private readonly ILogger<WorkflowMetricsService> _logger;
     private readonly ActivitySource _activitySource;
+    private readonly ConcurrentDictionary<string, WorkflowRun> _runs = new();
 
     public WorkflowMetricsService(ILogger<WorkflowMetricsService> logger)
     {
@@ -23,6 +25,7 @@ public class WorkflowMetricsService : IWorkflowMetricsService
         activity?.SetTag("workflow.id", workflowId);
         activity?.SetTag("workflow.definitionId", workflowDefinitionId);
         activity?.SetTag("tenant.id", tenantId);
+        _runs[workflowId] = new WorkflowRun(tenantId, DateTime.UtcNow, null, null);
         
         _logger.LogInformation("Workflow {WorkflowId} started", workflowId);
     }
@@ -34,6 +37,9 @@ public class WorkflowMetricsService : IWorkflowMetricsService
         int stepsExecuted,
         string? errorMessage = null)
     {
+        _runs.AddOrUpdate(workflowId,
+            _ => new WorkflowRun(null, DateTime.UtcNow - duration, status, duration),
+            (_, run) => run with { Status = status, Duration = duration });
         _logger.LogInformation(
             "Workflow {WorkflowId} completed: {Status} in {Duration}s",
             workflowId, status, duration.TotalSeconds);
@@ -64,9 +70,24 @@ public class WorkflowMetricsService : IWorkflowMetricsService
         _logger.LogDebug("Usage: {Metric} = {Value} (tenant: {Tenant})", metricName, value, tenantId);
     }
 
+    /// <summary>
+    /// Summarises the workflows started in the date range (of the tenant, where given): how many, how
+    /// many completed and failed, and the average duration of those that finished.
+    /// </summary>
     public Task<WorkflowPerformanceSummary> GetPerformanceSummaryAsync(DateTime startDate, DateTime endDate, string? tenantId = null)
     {
-        return Task.FromResult(new WorkflowPerformanceSummary());
+        var runs = _runs.Values
+            .Where(r => r.StartedUtc >= startDate && r.StartedUtc <= endDate && (tenantId == null || r.TenantId == tenantId))
+            .ToList();
+        var durations = runs.Where(r => r.Duration.HasValue).Select(r => r.Duration!.Value.Ticks).ToList();
+
+        return Task.FromResult(new WorkflowPerformanceSummary
+        {
+            TotalWorkflows = runs.Count,
+            CompletedWorkflows = runs.Count(r => r.Status == Common.Workflows.Enums.WorkflowStatus.Completed),
+            FailedWorkflows = runs.Count(r => r.Status == Common.Workflows.Enums.WorkflowStatus.Failed),
+            AverageDuration = durations.Count > 0 ? TimeSpan.FromTicks((long)durations.Average()) : TimeSpan.Zero
+        });
     }
 
     public void RecordError(string workflowId, string errorType, string errorMessage, string? stackTrace = null, Dictionary<string, string>? context = null)
@@ -76,6 +97,15 @@ public class WorkflowMetricsService : IWorkflowMetricsService
             workflowId, errorType, errorMessage);
     }
 }
+
+/// <summary>
+/// One workflow as recorded: its tenant and start, and its outcome once it finished.
+/// </summary>
+internal sealed record WorkflowRun(
+    string? TenantId,
+    DateTime StartedUtc,
+    Common.Workflows.Enums.WorkflowStatus? Status,
+    TimeSpan? Duration);
 
 /// <summary>
 /// Performance summary for workflows

@@ -22,6 +22,7 @@ public static class DataServiceCollectionExtensions
         services.AddSingleton<IMonitorRepository, MonitorRepository>();
         services.AddSingleton<IUserRepository, UserRepository>();
         services.AddSingleton<IWorkflowDefinitionRepository, WorkflowDefinitionRepository>();
+        services.AddSingleton<IWorkflowRepository, WorkflowRepository>();
         return services;
     }
 }

@@ -8,6 +8,7 @@ using Orion.Common.Jobs;
 using Orion.Common.Monitoring;
 using Orion.Common.Users;
 using Orion.Common.Workflows;
+using Orion.Common.Workflows.Enums;
 
 namespace Orion.Data.Interfaces;
 
@@ -49,6 +50,7 @@ public interface ISubscriptionRepository
 
 public interface IJobRepository
 {
+    Task<OrionJob?> GetByIdAsync(DbObjectId id);
     Task<OrionJob> AddAsync(OrionJob job);
     Task<OrionJob> UpdateJobAsync(OrionJob job);
     Task<OrionJobCollection> QueryJobsAsync(JobQuery query);
@@ -78,4 +80,17 @@ public interface IWorkflowDefinitionRepository
         bool? isActive, string? workflowNamespace, ITenantContext tenantContext, int pageNumber, int pageSize);
 
     Task<bool> IncrementUsageCountAsync(DbObjectId id);
+}
+
+public interface IWorkflowRepository
+{
+    Task<OrionWorkflow> AddAsync(OrionWorkflow workflow);
+    Task<OrionWorkflow?> GetByIdAsync(DbObjectId id);
+    Task<OrionWorkflow> UpdateAsync(OrionWorkflow workflow);
+
+    /// <summary>One page of the tenant's workflows, of the given statuses when any are given.</summary>
+    Task<OrionWorkflowCollection> QueryAsync(string? tenantId, IReadOnlyCollection<WorkflowStatus>? statuses, int pageNumber, int pageSize);
+
+    /// <summary>Deletes the tenant's workflows of the given statuses that finished before the cutoff; returns how many.</summary>
+    Task<long> DeleteFinishedAsync(DateTime olderThanUtc, IReadOnlyCollection<WorkflowStatus> statuses, string? tenantId);
 }

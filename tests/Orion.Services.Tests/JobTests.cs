@@ -1,0 +1,109 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using OElite;
+using Orion.Common.Jobs;
+using Orion.Common.Jobs.Enums;
+using Orion.Data.Interfaces;
+using Orion.Services.Interfaces;
+using Orion.Services.Jobs;
+
+namespace Orion.Services.Tests;
+
+[Collection(nameof(OrionCollection))]
+public class JobTests
+{
+    private readonly OrionFixture _fixture;
+
+    public JobTests(OrionFixture fixture)
+    {
+        _fixture = fixture;
+    }
+
+    private class SendEmail : IJob
+    {
+        public string To { get; set; } = "a@example.com";
+    }
+
+    private class Summarise : IJob
+    {
+    }
+
+    [Fact]
+    public async Task Chain_starts_only_the_first_job_group_starts_all_and_chord_starts_the_callback_after_the_group()
+    {
+        async Task<List<OrionJob>> Run(Func<ITaskComposition, Task> compose)
+        {
+            using var scope = _fixture.Caller("tenant-compose-" + Guid.NewGuid().ToString("N"));
+            await compose(scope.ServiceProvider.GetRequiredService<ITaskComposition>());
+            return (await scope.ServiceProvider.GetRequiredService<IJobOrchestrator>().GetJobsAsync()).ToList();
+        }
+
+        var chain = await Run(c => c.ExecuteChainAsync(new IJob[] { new SendEmail(), new SendEmail(), new Summarise() }));
+        Assert.Equal(3, chain.Count);
+        Assert.Single(chain, j => j.Status == JobStatus.Running);
+        Assert.Contains("a@example.com", chain.First(j => j.JobType == nameof(SendEmail)).Payload);
+
+        var group = await Run(c => c.ExecuteGroupAsync(new IJob[] { new SendEmail(), new Summarise() }));
+        Assert.All(group, j => Assert.Equal(JobStatus.Running, j.Status));
+
+        var chord = await Run(c => c.ExecuteChordAsync(new IJob[] { new SendEmail(), new SendEmail() }, new Summarise()));
+        Assert.Equal(3, chord.Count);
+        Assert.All(chord, j => Assert.Equal(JobStatus.Running, j.Status));
+        Assert.Single(chord, j => j.JobType == nameof(Summarise));
+
+        await Assert.ThrowsAsync<ArgumentException>(() => Run(c => c.ExecuteChainAsync(Array.Empty<IJob>())));
+    }
+
+    [Fact]
+    public async Task Job_lifecycle_refuses_to_start_a_cancelled_job_and_retries_a_failed_one()
+    {
+        using var scope = _fixture.Caller("tenant-jobs");
+        var jobs = scope.ServiceProvider.GetRequiredService<IJobOrchestrator>();
+
+        var cancelled = await jobs.CreateJobAsync("Export");
+        Assert.True(await jobs.CancelJobAsync(cancelled.Id));
+        Assert.False(await jobs.StartJobAsync(cancelled.Id));
+        Assert.False(await jobs.StartJobAsync(DbObjectId.NewId()));
+
+        var failing = await jobs.CreateJobAsync("Import", null, JobPriority.High);
+        Assert.False(await jobs.RetryJobAsync(failing.Id));
+        Assert.True(await jobs.StartJobAsync(failing.Id));
+        Assert.True(await jobs.FailJobAsync(failing.Id, "disk full"));
+        Assert.Equal("disk full", (await jobs.GetJobAsync(failing.Id))!.ErrorMessage);
+        Assert.True(await jobs.RetryJobAsync(failing.Id));
+        var retried = await jobs.GetJobAsync(failing.Id);
+        Assert.Equal((JobStatus.Pending, 1), (retried!.Status, retried.RetryCount));
+        Assert.Contains(retried, await jobs.GetPendingJobsAsync());
+
+        Assert.True(await jobs.CompleteJobAsync(failing.Id, new[] { 1, 2 }));
+        Assert.Equal(new[] { 1, 2 }, await jobs.GetJobResultAsync<int[]>(failing.Id));
+        Assert.False(await jobs.FailJobAsync(failing.Id, "too late"));
+    }
+
+    [Fact]
+    public async Task Hosted_scheduler_runs_a_due_recurring_job_reschedules_it_and_leaves_a_later_job_alone()
+    {
+        var repository = _fixture.Services.GetRequiredService<IJobRepository>();
+        var due = await repository.AddAsync(new OrionJob
+        {
+            Name = "yearly-report", JobType = "Report", CronExpression = "0 0 1 1 *",
+            ScheduledForUtc = DateTime.UtcNow.AddMinutes(-1), OwnerTenantId = "tenant-scheduler"
+        });
+        var later = await repository.AddAsync(new OrionJob
+        {
+            Name = "later", JobType = "Report", ScheduledForUtc = DateTime.UtcNow.AddHours(1), OwnerTenantId = "tenant-scheduler"
+        });
+
+        var scheduler = _fixture.Services.GetServices<IHostedService>().OfType<ScheduledJobExecutionService>().Single();
+        await scheduler.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 100 && due.Status != JobStatus.Completed; i++)
+            await Task.Delay(100);
+        await scheduler.StopAsync(CancellationToken.None);
+
+        Assert.Equal(JobStatus.Completed, due.Status);
+        Assert.Equal(JobStatus.Pending, later.Status);
+        var next = (await repository.QueryJobsAsync(new JobQuery { TenantId = "tenant-scheduler", Status = JobStatus.Pending }))
+            .Single(j => j.Name == "yearly-report");
+        Assert.Equal(CronExpressionParser.GetNextOccurrence("0 0 1 1 *", DateTime.UtcNow), next.ScheduledForUtc);
+    }
+}
