@@ -11,6 +11,8 @@ using Orion.Services.Monitoring;
 using Orion.Services.Security;
 using Orion.Services.TaskComposition;
 using Orion.Services.Telemetry;
+using Orion.Services.WorkflowDefinitions;
+using Orion.Services.WorkflowParsing;
 using Orion.Services.Workflows;
 using StackExchange.Redis;
 
@@ -50,6 +52,13 @@ public static class OrionServiceCollectionExtensions
         services.AddScoped<IWorkflowOrchestrator, WorkflowOrchestrator>();
         services.AddScoped<ITaskComposition, TaskCompositionService>();
         services.AddHostedService<ScheduledJobExecutionService>();
+
+        services.AddSingleton<IWorkflowDslCache, RedisWorkflowDslCache>();
+        services.AddSingleton(sp => ActivatorUtilities.CreateInstance<WorkflowParser>(sp, new HttpClient()));
+        services.AddSingleton<Interfaces.IWorkflowParser>(sp => sp.GetRequiredService<WorkflowParser>());
+        services.AddSingleton<WorkflowParsing.IWorkflowParser>(sp => sp.GetRequiredService<WorkflowParser>());
+        services.AddSingleton<IWorkflowParserService, WorkflowParserService>();
+        services.AddScoped<IWorkflowDefinitionService, WorkflowDefinitionService>();
         return services;
     }
 }
