@@ -5,6 +5,7 @@ using Orion.Common;
 using Orion.Common.Interfaces;
 using Orion.Data.Extensions;
 using Orion.Services.Authentication;
+using Orion.Services.Billing;
 using Orion.Services.Interfaces;
 using Orion.Services.Jobs;
 using Orion.Services.Monitoring;
@@ -14,6 +15,7 @@ using Orion.Services.Telemetry;
 using Orion.Services.WorkflowDefinitions;
 using Orion.Services.WorkflowParsing;
 using Orion.Services.Workflows;
+using Orion.Services.Usage;
 using StackExchange.Redis;
 
 namespace Orion.Services;
@@ -59,6 +61,19 @@ public static class OrionServiceCollectionExtensions
         services.AddSingleton<WorkflowParsing.IWorkflowParser>(sp => sp.GetRequiredService<WorkflowParser>());
         services.AddSingleton<IWorkflowParserService, WorkflowParserService>();
         services.AddScoped<IWorkflowDefinitionService, WorkflowDefinitionService>();
+
+        services.AddSingleton<IUsageTracker, RedisUsageTracker>();
+        services.AddSingleton<ISubscriptionService, SubscriptionService>();
+        services.AddSingleton<IBillingService>(sp =>
+        {
+            // The service sets Stripe's API key as it is made; a configured API base is applied after that.
+            var billing = ActivatorUtilities.CreateInstance<StripeBillingService>(sp);
+            if (configuration["Billing:Stripe:ApiBase"] is { Length: > 0 } apiBase)
+                Stripe.StripeConfiguration.StripeClient = new Stripe.StripeClient(configuration["Billing:Stripe:SecretKey"], apiBase: apiBase);
+            return billing;
+        });
+        services.AddSingleton<InvoiceService>();
+        services.AddSingleton<IInvoiceService>(sp => sp.GetRequiredService<InvoiceService>());
         return services;
     }
 }

@@ -1,3 +1,5 @@
+using System.Net.Mail;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 using Orion.Common.Billing;
@@ -6,6 +8,9 @@ using Orion.Services.Interfaces;
 using Orion.Services.Usage;
 
 using OElite;
+
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 
 namespace Orion.Services.Billing;
 
@@ -16,19 +21,22 @@ public class InvoiceService : IInvoiceService
     private readonly IUsageTracker             _usageTracker;
     private readonly IBillingService           _billingService;
     private readonly IInvoiceRepository        _invoiceRepository;
+    private readonly IConfiguration            _configuration;
 
     public InvoiceService(
         ILogger<InvoiceService> logger,
         ISubscriptionRepository subscriptionRepository,
         IUsageTracker usageTracker,
         IBillingService billingService,
-        IInvoiceRepository invoiceRepository)
+        IInvoiceRepository invoiceRepository,
+        IConfiguration configuration)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _subscriptionRepository = subscriptionRepository ?? throw new ArgumentNullException(nameof(subscriptionRepository));
         _usageTracker = usageTracker ?? throw new ArgumentNullException(nameof(usageTracker));
         _billingService = billingService ?? throw new ArgumentNullException(nameof(billingService));
         _invoiceRepository = invoiceRepository ?? throw new ArgumentNullException(nameof(invoiceRepository));
+        _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
     }
 
     public async Task<Invoice> GenerateInvoiceAsync(string tenantId)
@@ -169,7 +177,7 @@ public class InvoiceService : IInvoiceService
         if (invoice == null)
             throw new InvalidOperationException($"Invoice {invoiceId} not found");
 
-        return Array.Empty<byte>();
+        return RenderPdf(invoice);
     }
 
     public async Task<bool> SendInvoiceByEmailAsync(string invoiceId, string recipientEmail)
@@ -178,9 +186,67 @@ public class InvoiceService : IInvoiceService
         if (invoice == null)
             throw new InvalidOperationException($"Invoice {invoiceId} not found");
 
+        using var message = new MailMessage(
+            _configuration["Billing:Invoices:Smtp:From"] ?? throw new InvalidOperationException("Invoice sender not configured"),
+            recipientEmail,
+            $"Invoice {invoice.InvoiceNumber}",
+            $"Please find attached invoice {invoice.InvoiceNumber} for {invoice.Total:0.00} {invoice.Currency}, due {invoice.DueDate:yyyy-MM-dd}.");
+        message.Attachments.Add(new Attachment(new MemoryStream(RenderPdf(invoice)), $"{invoice.InvoiceNumber}.pdf", "application/pdf"));
+        using var smtp = new SmtpClient(
+            _configuration["Billing:Invoices:Smtp:Host"] ?? throw new InvalidOperationException("SMTP host not configured"),
+            _configuration.GetValue("Billing:Invoices:Smtp:Port", 25));
+
+        try
+        {
+            await smtp.SendMailAsync(message);
+        }
+        catch (SmtpException ex)
+        {
+            _logger.LogError(ex, "Failed to send invoice {InvoiceNumber} to {Email}", invoice.InvoiceNumber, recipientEmail);
+            return false;
+        }
+
         _logger.LogInformation("Invoice {InvoiceNumber} sent to {Email}", 
             invoice.InvoiceNumber, recipientEmail);
         return true;
+    }
+
+    /// <summary>
+    /// One PDF page: number, dates, line items, subtotal, tax and total.
+    /// </summary>
+    private static byte[] RenderPdf(Invoice invoice)
+    {
+        using var document = new PdfDocument();
+        document.Info.Title = $"Invoice {invoice.InvoiceNumber}";
+        var page = document.AddPage();
+        using (var graphics = XGraphics.FromPdfPage(page))
+        {
+            var font = new XFont("DejaVu Sans", 10);
+            var y = 50d;
+            void Write(string text, double x = 50)
+            {
+                graphics.DrawString(text, font, XBrushes.Black, new XPoint(x, y));
+                y += 18;
+            }
+
+            Write($"Invoice {invoice.InvoiceNumber}");
+            Write($"Issued {invoice.IssueDate:yyyy-MM-dd}, due {invoice.DueDate:yyyy-MM-dd}");
+            Write($"Billing period {invoice.BillingPeriodStart:yyyy-MM-dd} to {invoice.BillingPeriodEnd:yyyy-MM-dd}");
+            y += 18;
+            foreach (var item in invoice.LineItems)
+            {
+                Write($"{item.Description}: {item.Quantity} x {item.UnitPrice:0.00} = {item.Total:0.00} {invoice.Currency}");
+            }
+
+            y += 18;
+            Write($"Subtotal: {invoice.Subtotal:0.00} {invoice.Currency}");
+            Write($"Tax ({invoice.TaxRate:P0}): {invoice.TaxAmount:0.00} {invoice.Currency}");
+            Write($"Total: {invoice.Total:0.00} {invoice.Currency}");
+        }
+
+        using var stream = new MemoryStream();
+        document.Save(stream, false);
+        return stream.ToArray();
     }
 
     private string GenerateInvoiceNumber(string tenantId)

@@ -129,13 +129,15 @@ public class StripeBillingService : IBillingService
 
     public async Task<Stripe.Subscription> UpdateSubscriptionAsync(string subscriptionId, string newPlanId)
     {
+        var service      = new Stripe.SubscriptionService();
+        var current      = await service.GetAsync(subscriptionId);
         var options = new SubscriptionUpdateOptions
         {
             Items = new List<SubscriptionItemOptions>
                     {
                         new()
                         {
-                            Id      = subscriptionId,
+                            Id      = current.Items.Data[0].Id,
                             Price   = newPlanId,
                             Deleted = false
                         }
@@ -143,7 +145,6 @@ public class StripeBillingService : IBillingService
             ProrationBehavior = "always_invoice"
         };
 
-        var service      = new Stripe.SubscriptionService();
         var subscription = await service.UpdateAsync(subscriptionId, options);
 
         _logger.LogInformation("Updated Stripe subscription {SubscriptionId} to plan {PlanId}", subscriptionId,

@@ -47,13 +47,13 @@ public class RedisUsageTracker : IUsageTracker
 
     public async Task<Dictionary<string, long>> GetAllUsageAsync(string tenantId)
     {
-        var keys = new List<RedisKey>();
+        var keys = FindUsageKeys(tenantId);
         
         var usage = new Dictionary<string, long>();
         
         foreach (var key in keys)
         {
-            var resourceType = key.ToString().Split(':')[2]; // Extract resource type from key
+            var resourceType = key.ToString().Split(':')[3]; // Extract resource type from key
             var value = await _database.StringGetAsync(key);
             usage[resourceType] = value.IsNullOrEmpty ? 0 : (long)value;
         }
@@ -63,7 +63,7 @@ public class RedisUsageTracker : IUsageTracker
 
     public async Task ResetUsageAsync(string tenantId)
     {
-        var keys = new List<RedisKey>();
+        var keys = FindUsageKeys(tenantId);
         
         if (keys.Any())
         {
@@ -73,6 +73,15 @@ public class RedisUsageTracker : IUsageTracker
                 tenantId, keys.Count);
         }
     }
+
+    /// <summary>
+    /// The tenant's usage counter keys on the server; the limits key holds JSON, not a counter.
+    /// </summary>
+    private List<RedisKey> FindUsageKeys(string tenantId) =>
+        _redis.GetServers()
+            .SelectMany(server => server.Keys(_database.Database, $"{_usageKeyPrefix}{tenantId}:*"))
+            .Where(key => key != $"{_usageKeyPrefix}{tenantId}:limits")
+            .ToList();
 
     public async Task SetLimitsAsync(string tenantId, Dictionary<string, long> limits)
     {

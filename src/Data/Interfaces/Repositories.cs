@@ -44,6 +44,9 @@ public interface IInvoiceRepository
 
 public interface ISubscriptionRepository
 {
+    Task<Subscription> AddAsync(Subscription subscription);
+    Task<Subscription> UpdateAsync(Subscription subscription);
+
     /// <summary>The tenant's active subscription.</summary>
     Task<Subscription?> GetByTenantIdAsync(string tenantId);
 }
