@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Orion.Common.Audit;
 using Orion.Services.Interfaces;
 using Orion.Services.Models;
 
@@ -39,5 +40,76 @@ public class AuditTests
         {
             Assert.Empty(await Audit(other).GetByEntityAsync("Order", "o-1"));
         }
+    }
+
+    [Fact]
+    public async Task Security_events_and_created_logs_are_encrypted_and_paged_within_the_tenant()
+    {
+        using var scope = _fixture.Caller("tenant-audit-pages", "user-2");
+        var audit = Audit(scope);
+        await audit.LogSecurityEventAsync(new SecurityEvent { EventType = "LoginFailed", Description = "bad password", IpAddress = "10.1.2.3", UserAgent = "curl" });
+        var created = await audit.CreateAsync(new OrionAuditLog { EventType = "Exported", OwnerTenantId = "tenant-audit-b", IpAddress = "10.9.9.9" });
+        await audit.LogAuditEventAsync(new AuditEvent { EventType = "Exported", ResourceType = "Report", ResourceId = "r-1" });
+
+        Assert.Equal("tenant-audit-pages", created.OwnerTenantId.ToString());
+        Assert.DoesNotContain("10.9.9.9", created.IpAddress);
+        var (security, total) = await audit.GetPagedAsync(tenantId: "tenant-audit-b", isSecurityEvent: true);
+        var log = Assert.Single(security);
+        Assert.Equal((1L, AuditSeverity.High), (total, log.Severity));
+        Assert.DoesNotContain("10.1.2.3", log.IpAddress);
+        var (page, all) = await audit.GetPagedAsync(eventType: "Exported", pageNumber: 2, pageSize: 1);
+        Assert.Equal(2, all);
+        Assert.Single(page);
+        Assert.Equal(3, (await audit.GetByUserAsync("user-2")).Count);
+    }
+
+    [Fact]
+    public async Task Only_the_owning_tenant_updates_and_only_its_admin_deletes_with_the_deletion_audited()
+    {
+        OrionAuditLog log;
+        using (var scope = _fixture.Caller("tenant-audit-owner", "user-3"))
+            log = await Audit(scope).CreateAsync(new OrionAuditLog { EventType = "Viewed", ResourceType = "Doc", ResourceId = "d-1" });
+
+        using (var stranger = _fixture.Caller("tenant-audit-stranger", "user-4", isAdmin: true))
+        {
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Audit(stranger).UpdateAsync(log));
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Audit(stranger).DeleteAsync(log.Id));
+        }
+
+        using (var owner = _fixture.Caller("tenant-audit-owner", "user-3"))
+        {
+            log.Details = "reviewed";
+            Assert.NotEqual("reviewed", (await Audit(owner).UpdateAsync(log)).Details);
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Audit(owner).DeleteAsync(log.Id));
+        }
+
+        using var admin = _fixture.Caller("tenant-audit-owner", "admin-1", isAdmin: true);
+        Assert.True(await Audit(admin).DeleteAsync(log.Id));
+        var trail = Assert.Single(await Audit(admin).GetByEntityAsync("AuditLog", log.Id.ToString()));
+        Assert.Equal(("AuditLogDeleted", "admin-1"), (trail.EventType, trail.UserId));
+        Assert.Empty(await Audit(admin).GetByEntityAsync("Doc", "d-1"));
+    }
+
+    [Fact]
+    public async Task Archive_moves_old_logs_within_its_bounds_and_retention_stays_within_its_bounds()
+    {
+        using var scope = _fixture.Caller("tenant-audit-archive");
+        var audit = Audit(scope);
+        var old = await audit.CreateAsync(new OrionAuditLog { EventType = "Old" });
+        old.Timestamp = DateTime.UtcNow.AddDays(-40);
+        await audit.CreateAsync(new OrionAuditLog { EventType = "New" });
+
+        await Assert.ThrowsAsync<ArgumentException>(() => audit.ArchiveOldLogsAsync(DateTime.UtcNow.AddHours(-1)));
+        await Assert.ThrowsAsync<ArgumentException>(() => audit.ArchiveOldLogsAsync(DateTime.UtcNow.AddYears(-11)));
+        Assert.Equal(1, await audit.ArchiveOldLogsAsync(DateTime.UtcNow.AddDays(-30)));
+        Assert.Equal("New", Assert.Single((await audit.GetPagedAsync()).Item1).EventType);
+        Assert.NotNull(await _fixture.Db.ArchivedAuditLogs.GetAsync(old.Id));
+
+        Assert.Equal(90, audit.GetRetentionDays());
+        Assert.Throws<ArgumentException>(() => audit.SetRetentionDays(29));
+        Assert.Throws<ArgumentException>(() => audit.SetRetentionDays(3651));
+        audit.SetRetentionDays(365);
+        Assert.Equal(365, audit.GetRetentionDays());
+        audit.SetRetentionDays(90);
     }
 }

@@ -25,13 +25,16 @@ public sealed class OrionFixture : IDisposable
             })
             .Build();
         Services = new ServiceCollection()
-            .AddLogging(logging => logging.AddConsole().SetMinimumLevel(LogLevel.Warning))
+            .AddLogging(logging => logging.AddProvider(Logs).SetMinimumLevel(LogLevel.Information))
             .AddSingleton<IConfiguration>(Configuration)
             .AddOrionServices(Configuration)
             .BuildServiceProvider();
     }
 
     public string KeyFolder { get; }
+
+    /// <summary>Every message the services logged, formatted.</summary>
+    public LogRecorder Logs { get; } = new();
     public IConfigurationRoot Configuration { get; }
     public ServiceProvider Services { get; }
     public OrionDbCentre Db => Services.GetRequiredService<OrionDbCentre>();
@@ -54,6 +57,24 @@ public sealed class OrionFixture : IDisposable
         Services.Dispose();
         if (Directory.Exists(KeyFolder))
             Directory.Delete(KeyFolder, true);
+    }
+}
+
+public sealed class LogRecorder : ILoggerProvider, ILogger
+{
+    public System.Collections.Concurrent.ConcurrentQueue<string> Messages { get; } = new();
+
+    public ILogger CreateLogger(string categoryName) => this;
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+        Messages.Enqueue(formatter(state, exception));
+
+    public void Dispose()
+    {
     }
 }
 
