@@ -12,10 +12,10 @@ using Orion.Services.Monitoring;
 using Orion.Services.Security;
 using Orion.Services.TaskComposition;
 using Orion.Services.Telemetry;
+using Orion.Services.Usage;
 using Orion.Services.WorkflowDefinitions;
 using Orion.Services.WorkflowParsing;
 using Orion.Services.Workflows;
-using Orion.Services.Usage;
 using StackExchange.Redis;
 
 namespace Orion.Services;
