@@ -13,4 +13,7 @@ public abstract class OrionEntity
     public string? Namespace { get; set; }
     public DateTime CreatedOnUtc { get; set; } = DateTime.UtcNow;
     public DateTime UpdatedOnUtc { get; set; } = DateTime.UtcNow;
+
+    /// <summary>Whether a caller of this tenant reaches the entity: a caller with no tenant reaches every tenant's.</summary>
+    public bool IsReachableBy(DbObjectId? tenantId) => tenantId == null || OwnerTenantId == tenantId;
 }

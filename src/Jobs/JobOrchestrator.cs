@@ -62,7 +62,7 @@ public class JobOrchestrator : IJobOrchestrator, IScopedService
 
     public async Task<bool> StartJobAsync(DbObjectId jobId)
     {
-        var job = await _jobRepository.GetByIdAsync(jobId);
+        var job = await GetOwnedAsync(jobId);
         if (job == null || (job.Status != JobStatus.Pending && job.Status != JobStatus.Running))
             return false;
 
@@ -83,7 +83,7 @@ public class JobOrchestrator : IJobOrchestrator, IScopedService
 
     public async Task<bool> RetryJobAsync(DbObjectId jobId)
     {
-        var job = await _jobRepository.GetByIdAsync(jobId);
+        var job = await GetOwnedAsync(jobId);
         if (job == null || job.Status != JobStatus.Failed)
             return false;
 
@@ -103,12 +103,19 @@ public class JobOrchestrator : IJobOrchestrator, IScopedService
     public Task<OrionJobCollection> GetPendingJobsAsync(int pageNumber = 1, int pageSize = 50) =>
         QueryAsync(JobStatus.Pending, pageNumber, pageSize);
 
-    public Task<OrionJob?> GetJobAsync(DbObjectId jobId) => _jobRepository.GetByIdAsync(jobId);
+    public Task<OrionJob?> GetJobAsync(DbObjectId jobId) => GetOwnedAsync(jobId);
 
     public async Task<T?> GetJobResultAsync<T>(DbObjectId jobId)
     {
-        var job = await _jobRepository.GetByIdAsync(jobId);
+        var job = await GetOwnedAsync(jobId);
         return job?.Result == null ? default : JsonSerializer.Deserialize<T>(job.Result);
+    }
+
+    /// <summary>The job when the caller's tenant reaches it; another tenant's job is not found.</summary>
+    private async Task<OrionJob?> GetOwnedAsync(DbObjectId jobId)
+    {
+        var job = await _jobRepository.GetByIdAsync(jobId);
+        return job?.IsReachableBy(_tenantContext.CurrentTenantId) == true ? job : null;
     }
 
     private Task<OrionJobCollection> QueryAsync(JobStatus? status, int pageNumber, int pageSize) =>
@@ -123,7 +130,7 @@ public class JobOrchestrator : IJobOrchestrator, IScopedService
     /// <summary>Ends a job that has not ended yet: Completed and Failed are reported to the metrics.</summary>
     private async Task<bool> FinishAsync(DbObjectId jobId, JobStatus status, Action<OrionJob> apply)
     {
-        var job = await _jobRepository.GetByIdAsync(jobId);
+        var job = await GetOwnedAsync(jobId);
         if (job == null || job.Status is JobStatus.Completed or JobStatus.Failed or JobStatus.Cancelled)
             return false;
 

@@ -333,11 +333,12 @@ public class WorkflowDefinitionService : IWorkflowDefinitionService, IOEliteServ
             throw new InvalidOperationException($"Workflow definition {definitionId} is not active");
         }
 
-        // Create workflow instance from definition
+        // Create workflow instance from definition, stored through the orchestrator
         var workflow = new OrionWorkflow
         {
-            Id = DbObjectId.NewId(),
+            Id = (await _workflowOrchestrator.CreateWorkflowAsync(definition.WorkflowType)).Id,
             WorkflowId = $"wf-{Guid.NewGuid():N}",
+            WorkflowType = definition.WorkflowType,
             Name = request.Name ?? definition.Name,
             Description = definition.Description,
             Definition = definition.Definition,
@@ -354,6 +355,7 @@ public class WorkflowDefinitionService : IWorkflowDefinitionService, IOEliteServ
             CreatedOnUtc = DateTime.UtcNow,
             UpdatedOnUtc = DateTime.UtcNow
         };
+        await _workflowOrchestrator.UpdateWorkflowAsync(workflow);
 
         // Increment usage count
         await _repository.IncrementUsageCountAsync(definitionId);

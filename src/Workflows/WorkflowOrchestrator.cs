@@ -69,7 +69,7 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
     public async Task<bool> UpdateWorkflowAsync(OrionWorkflow workflow)
     {
         ArgumentNullException.ThrowIfNull(workflow);
-        if (await _workflowRepository.GetByIdAsync(workflow.Id) == null)
+        if (await GetOwnedAsync(workflow.Id) == null)
             return false;
 
         workflow.Progress = workflow.Status == WorkflowStatus.Completed ? 100 : Math.Clamp(workflow.Progress, 0, 100);
@@ -79,7 +79,7 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
 
     public async Task<bool> StartWorkflowAsync(DbObjectId workflowId)
     {
-        var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        var workflow = await GetOwnedAsync(workflowId);
         if (workflow == null || workflow.Status != WorkflowStatus.Pending)
             return false;
 
@@ -115,13 +115,13 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
 
     public async Task<bool> PauseWorkflowAsync(DbObjectId workflowId)
     {
-        var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        var workflow = await GetOwnedAsync(workflowId);
         return workflow != null && ActiveStatuses.Contains(workflow.Status) && await SetStatusAsync(workflow, WorkflowStatus.Paused);
     }
 
     public async Task<bool> ResumeWorkflowAsync(DbObjectId workflowId)
     {
-        var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        var workflow = await GetOwnedAsync(workflowId);
         return workflow?.Status == WorkflowStatus.Paused && await SetStatusAsync(workflow, WorkflowStatus.Running);
     }
 
@@ -142,7 +142,7 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
         return true;
     }
 
-    public Task<OrionWorkflow?> GetWorkflowAsync(DbObjectId workflowId) => _workflowRepository.GetByIdAsync(workflowId);
+    public Task<OrionWorkflow?> GetWorkflowAsync(DbObjectId workflowId) => GetOwnedAsync(workflowId);
 
     public Task<OrionWorkflowCollection> GetWorkflowsAsync(int pageNumber = 1, int pageSize = 50) =>
         QueryAsync(null, pageNumber, pageSize);
@@ -207,7 +207,7 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
     /// <summary>Answers "state", "status" or "progress", else the context value of that name.</summary>
     public async Task<object?> QueryWorkflowAsync(DbObjectId workflowId, string queryName, object? queryParams = null)
     {
-        var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        var workflow = await GetOwnedAsync(workflowId);
         if (workflow == null)
             return null;
 
@@ -221,14 +221,14 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
     }
 
     public async Task<List<WorkflowSignal>> GetPendingSignalsAsync(DbObjectId workflowId) =>
-        (await _workflowRepository.GetByIdAsync(workflowId))?.PendingSignals.ToList() ?? new List<WorkflowSignal>();
+        (await GetOwnedAsync(workflowId))?.PendingSignals.ToList() ?? new List<WorkflowSignal>();
 
     public async Task<List<DbObjectId>> GetAssociatedJobIdsAsync(DbObjectId workflowId) =>
-        (await _workflowRepository.GetByIdAsync(workflowId))?.JobIds.ToList() ?? new List<DbObjectId>();
+        (await GetOwnedAsync(workflowId))?.JobIds.ToList() ?? new List<DbObjectId>();
 
     public async Task<bool> AddJobToWorkflowAsync(DbObjectId workflowId, DbObjectId jobId)
     {
-        var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        var workflow = await GetOwnedAsync(workflowId);
         if (workflow == null)
             return false;
 
@@ -243,7 +243,7 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
 
     public async Task<bool> RemoveJobFromWorkflowAsync(DbObjectId workflowId, DbObjectId jobId)
     {
-        var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        var workflow = await GetOwnedAsync(workflowId);
         if (workflow == null || !workflow.JobIds.Remove(jobId))
             return false;
 
@@ -261,9 +261,16 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
 
     private static string? ToJson(object? value) => value == null ? null : JsonSerializer.Serialize(value);
 
-    private async Task<OrionWorkflow?> GetUnfinishedAsync(DbObjectId workflowId)
+    /// <summary>The workflow when the caller's tenant reaches it; another tenant's workflow is not found.</summary>
+    private async Task<OrionWorkflow?> GetOwnedAsync(DbObjectId workflowId)
     {
         var workflow = await _workflowRepository.GetByIdAsync(workflowId);
+        return workflow?.IsReachableBy(_tenantContext.CurrentTenantId) == true ? workflow : null;
+    }
+
+    private async Task<OrionWorkflow?> GetUnfinishedAsync(DbObjectId workflowId)
+    {
+        var workflow = await GetOwnedAsync(workflowId);
         return workflow == null || FinishedStatuses.Contains(workflow.Status) ? null : workflow;
     }
 

@@ -81,6 +81,30 @@ public class JobTests
     }
 
     [Fact]
+    public async Task By_id_calls_of_another_tenant_find_neither_job_nor_workflow_and_change_nothing()
+    {
+        using var a = _fixture.Caller("tenant-own-a");
+        using var b = _fixture.Caller("tenant-own-b");
+        var (jobsA, jobsB) = (a.ServiceProvider.GetRequiredService<IJobOrchestrator>(), b.ServiceProvider.GetRequiredService<IJobOrchestrator>());
+        var (flowsA, flowsB) = (a.ServiceProvider.GetRequiredService<IWorkflowOrchestrator>(), b.ServiceProvider.GetRequiredService<IWorkflowOrchestrator>());
+        var job = await jobsA.CreateJobAsync("Export");
+        var workflow = await flowsA.CreateWorkflowAsync("Order");
+        Assert.True(await jobsA.CompleteJobAsync(job.Id, 42));
+
+        Assert.Null(await jobsB.GetJobAsync(job.Id));
+        Assert.Equal(0, await jobsB.GetJobResultAsync<int>(job.Id));
+        Assert.False(await jobsB.CancelJobAsync((await jobsA.CreateJobAsync("Import")).Id));
+        Assert.Null(await flowsB.GetWorkflowAsync(workflow.Id));
+        Assert.False(await flowsB.StartWorkflowAsync(workflow.Id));
+        Assert.False(await flowsB.CancelWorkflowAsync(workflow.Id));
+
+        Assert.Equal(42, await jobsA.GetJobResultAsync<int>(job.Id));
+        Assert.Equal(JobStatus.Pending, Assert.Single(await jobsA.GetPendingJobsAsync()).Status);
+        Assert.True(await flowsA.StartWorkflowAsync(workflow.Id));
+        Assert.True(await flowsA.CancelWorkflowAsync(workflow.Id));
+    }
+
+    [Fact]
     public async Task Hosted_scheduler_runs_a_due_recurring_job_reschedules_it_and_leaves_a_later_job_alone()
     {
         var repository = _fixture.Services.GetRequiredService<IJobRepository>();

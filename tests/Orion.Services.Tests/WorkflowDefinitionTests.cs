@@ -114,6 +114,11 @@ public class WorkflowDefinitionTests
 
         var workflow = await service.InstantiateWorkflowAsync(id, new InstantiateWorkflowRequest(), tenant, user);
         Assert.Equal(("draft", "Document"), (workflow.CurrentState, workflow.Name));
+        var workflows = scope.ServiceProvider.GetRequiredService<IWorkflowOrchestrator>();
+        var stored = await workflows.GetWorkflowAsync(workflow.Id);
+        Assert.Equal(("Doc", "draft"), (stored!.WorkflowType, stored.CurrentState));
+        Assert.True(await workflows.StartWorkflowAsync(workflow.Id));
+        Assert.Contains(await workflows.GetActiveWorkflowsAsync(), w => w.Id == workflow.Id);
         Assert.Equal(1, (await service.GetDefinitionAsync(id, tenant)).UsageCount);
         Assert.True((await service.ValidateDefinitionAsync(id, tenant)).IsValid);
 
