@@ -121,7 +121,9 @@ public class StripeBillingService : IBillingService
         };
 
         var service      = new Stripe.SubscriptionService();
-        var subscription = await service.CancelAsync(subscriptionId, options);
+        var subscription = immediately
+            ? await service.CancelAsync(subscriptionId, options)
+            : await service.UpdateAsync(subscriptionId, new SubscriptionUpdateOptions { CancelAtPeriodEnd = true });
 
         _logger.LogInformation("Cancelled Stripe subscription {SubscriptionId}", subscriptionId);
         return subscription;
@@ -250,6 +252,25 @@ public class StripeBillingService : IBillingService
         if (subscription == null) return;
 
         var customerId = subscription.CustomerId;
+        if (await GetTenantIdAsync(customerId, subscription.Id) is not { } tenantId) return;
+
+        // The tier is the name of the first item's product, the period its price's recurring interval.
+        var price    = subscription.Items.Data[0].Price;
+        var product  = await new ProductService().GetAsync(price.ProductId);
+        var tierName = Enum.GetNames<SubscriptionTier>().FirstOrDefault(n => n.Equals(product.Name, StringComparison.OrdinalIgnoreCase));
+        if (tierName == null)
+        {
+            _logger.LogWarning("Product {ProductName} of Stripe subscription {SubscriptionId} names no tier; event left alone",
+                product.Name, subscription.Id);
+            return;
+        }
+
+        var tier   = Enum.Parse<SubscriptionTier>(tierName);
+        var period = price.Recurring?.Interval == "year" ? BillingPeriod.Annual : BillingPeriod.Monthly;
+        if (await _subscriptionService.GetSubscriptionAsync(tenantId) == null)
+            await _subscriptionService.CreateSubscriptionAsync(tenantId, tier, period);
+        else
+            await _subscriptionService.UpgradeSubscriptionAsync(tenantId, tier, period);
     }
 
     private async Task HandleSubscriptionDeleted(Stripe.Subscription? subscription)
@@ -257,6 +278,20 @@ public class StripeBillingService : IBillingService
         if (subscription == null) return;
 
         _logger.LogInformation("Subscription deleted: {SubscriptionId}", subscription.Id);
+        if (await GetTenantIdAsync(subscription.CustomerId, subscription.Id) is { } tenantId)
+            await _subscriptionService.CancelSubscriptionAsync(tenantId, $"Stripe subscription {subscription.Id} was deleted");
+    }
+
+    /// <summary>The tenant that the customer carries in its metadata; null, and logged, when it carries none.</summary>
+    private async Task<string?> GetTenantIdAsync(string customerId, string subscriptionId)
+    {
+        var customer = await new CustomerService().GetAsync(customerId);
+        if (customer.Metadata.TryGetValue("tenant_id", out var tenantId))
+            return tenantId;
+
+        _logger.LogWarning("Customer {CustomerId} of Stripe subscription {SubscriptionId} has no tenant; event left alone",
+            customerId, subscriptionId);
+        return null;
     }
 
     private async Task HandlePaymentSucceeded(Stripe.Invoice? invoice)

@@ -81,10 +81,10 @@ def stripe_item(item):
 
 def stripe_create(kind, params):
     prefix, name = STRIPE_KINDS[kind]
-    made = {"id": f"{prefix}_{secrets.token_hex(8)}", "object": name, "created": int(time.time()), "livemode": False}
+    made = {"id": f"{prefix}_{secrets.token_hex(8)}", "object": name, "created": int(time.time()), "livemode": False, "metadata": {}}
     made.update({k: v for k, v in params.items() if k not in ("items", "line_items", "subscription_data")})
     if kind == "subscriptions":
-        made.update(status="incomplete", items=stripe_list("/v1/subscription_items", [stripe_item(i) for i in params.get("items", [])]))
+        made.update(status="incomplete", cancel_at_period_end=False, items=stripe_list("/v1/subscription_items", [stripe_item(i) for i in params.get("items", [])]))
     elif kind == "checkout/sessions":
         made.update(status="open", payment_status="unpaid", url=f"http://127.0.0.1/checkout/{made['id']}")
     elif kind == "invoices":
@@ -129,6 +129,8 @@ def stripe_call(method, path, params):
                 return 400, {"error": {"type": "invalid_request_error", "message": f"No such subscription item: '{item.get('id')}'"}}
             known["price"] = stripe_item(item)["price"]
         current.update({k: v for k, v in params.items() if k not in ("items", "proration_behavior")})
+        if "cancel_at_period_end" in params:
+            current["cancel_at_period_end"] = params["cancel_at_period_end"] == "true"
     return 200, current
 
 

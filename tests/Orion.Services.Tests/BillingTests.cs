@@ -122,7 +122,9 @@ public class BillingTests
         Assert.Equal((customer.Id, "incomplete", monthly.Id), (subscription.CustomerId, subscription.Status, subscription.Items.Data[0].Price.Id));
         var other = await new PriceService().CreateAsync(new PriceCreateOptions { Product = product.Id, UnitAmount = 500, Currency = "usd" });
         Assert.Equal(other.Id, (await billing.UpdateSubscriptionAsync(subscription.Id, other.Id)).Items.Data[0].Price.Id);
-        Assert.Equal("canceled", (await billing.CancelSubscriptionAsync(subscription.Id)).Status);
+        var ending = await billing.CancelSubscriptionAsync(subscription.Id);
+        Assert.Equal(("incomplete", true, other.Id), (ending.Status, ending.CancelAtPeriodEnd, ending.Items.Data[0].Price.Id));
+        Assert.Equal("canceled", (await billing.CancelSubscriptionAsync(subscription.Id, immediately: true)).Status);
 
         var session = await billing.CreateCheckoutSessionAsync(customer.Id, monthly.Id, "http://localhost/ok", "http://localhost/no");
         Assert.Equal(("unpaid", "subscription"), (session.PaymentStatus, session.Mode));
@@ -134,16 +136,46 @@ public class BillingTests
     }
 
     [Fact]
-    public async Task Webhook_with_a_signature_made_with_the_configured_secret_is_handled_and_a_bad_one_throws()
+    public async Task Signed_subscription_webhooks_create_move_and_cancel_the_tenants_subscription_and_a_bad_signature_throws()
     {
-        var billing = Get<IBillingService>();
-        var payload = "{\"id\":\"evt_1\",\"object\":\"event\",\"created\":1,\"livemode\":false,\"request\":{},\"api_version\":\"" + StripeConfiguration.ApiVersion +
-            "\",\"type\":\"customer.subscription.created\",\"data\":{\"object\":{\"id\":\"sub_1\",\"object\":\"subscription\"}}}";
+        var billing = (StripeBillingService)Get<IBillingService>();
+        var subscriptions = Get<ISubscriptionService>();
+        var tenant = NewTenant();
+        var customer = await billing.CreateCustomerAsync(tenant, "owner@example.com", "Owner");
+        async Task<Price> PriceOf(string tier, string interval) => await new PriceService().CreateAsync(new PriceCreateOptions
+        {
+            Product = (await new ProductService().CreateAsync(new ProductCreateOptions { Name = tier })).Id,
+            UnitAmount = 100, Currency = "usd", Recurring = new PriceRecurringOptions { Interval = interval }
+        });
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_fixture.Configuration["Billing:Stripe:WebhookSecret"]!));
-        var signature = Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes($"{timestamp}.{payload}"))).ToLowerInvariant();
+        Task Send(string type, Stripe.Subscription subscription, string? signature = null)
+        {
+            var payload = "{\"id\":\"evt_1\",\"object\":\"event\",\"created\":1,\"livemode\":false,\"request\":{},\"api_version\":\"" + StripeConfiguration.ApiVersion +
+                "\",\"type\":\"" + type + "\",\"data\":{\"object\":" + subscription.ToJson() + "}}";
+            signature ??= Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes($"{timestamp}.{payload}"))).ToLowerInvariant();
+            return billing.HandleWebhookAsync(payload, $"t={timestamp},v1={signature}");
+        }
 
-        await billing.HandleWebhookAsync(payload, $"t={timestamp},v1={signature}");
-        await Assert.ThrowsAsync<StripeException>(() => billing.HandleWebhookAsync(payload, $"t={timestamp},v1={new string('0', 64)}"));
+        var stripeSubscription = await billing.CreateSubscriptionAsync(customer.Id, (await PriceOf("Starter", "month")).Id, BillingPeriod.Monthly);
+        await Assert.ThrowsAsync<StripeException>(() => Send("customer.subscription.created", stripeSubscription, new string('0', 64)));
+        Assert.Null(await subscriptions.GetSubscriptionAsync(tenant));
+        await Send("customer.subscription.created", stripeSubscription);
+        var created = await subscriptions.GetSubscriptionAsync(tenant);
+        Assert.Equal((SubscriptionTier.Starter, BillingPeriod.Monthly), (created!.Tier, created.BillingPeriod));
+
+        await Send("customer.subscription.updated", await billing.UpdateSubscriptionAsync(stripeSubscription.Id, (await PriceOf("Professional", "year")).Id));
+        var moved = await subscriptions.GetSubscriptionAsync(tenant);
+        Assert.Equal((SubscriptionTier.Professional, BillingPeriod.Annual), (moved!.Tier, moved.BillingPeriod));
+        await Send("customer.subscription.updated", await billing.UpdateSubscriptionAsync(stripeSubscription.Id, (await PriceOf("Gold", "month")).Id));
+        Assert.Equal(SubscriptionTier.Professional, (await subscriptions.GetSubscriptionAsync(tenant))!.Tier);
+
+        await Send("customer.subscription.deleted", stripeSubscription);
+        var cancelled = Assert.Single(await _fixture.Db.Subscriptions.FindAsync(s => s.OwnerTenantId == tenant));
+        Assert.Equal((false, true), (cancelled.IsActive, cancelled.CancellationReason!.Contains(stripeSubscription.Id)));
+
+        var stranger = await new CustomerService().CreateAsync(new CustomerCreateOptions { Email = "x@example.com" });
+        await Send("customer.subscription.created", await billing.CreateSubscriptionAsync(stranger.Id, (await PriceOf("Starter", "month")).Id, BillingPeriod.Monthly));
+        Assert.Contains(_fixture.Logs.Messages, m => m.Contains(stranger.Id) && m.Contains("has no tenant"));
     }
 }
