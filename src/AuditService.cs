@@ -284,11 +284,11 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
         if (string.IsNullOrWhiteSpace(entityId))
             throw new ArgumentException("EntityId required", nameof(entityId));
 
-        return await _auditLogRepository.GetByEntityAsync(
+        return DecryptForDisplay(await _auditLogRepository.GetByEntityAsync(
             entityType,
             entityId,
             maxResults,
-            tenantId: _tenantContext.CurrentTenantId?.ToString());
+            tenantId: _tenantContext.CurrentTenantId?.ToString()));
     }
 
     /// <summary>
@@ -300,10 +300,10 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
         if (string.IsNullOrWhiteSpace(userId))
             throw new ArgumentException("UserId required", nameof(userId));
 
-        return await _auditLogRepository.GetByUserAsync(
+        return DecryptForDisplay(await _auditLogRepository.GetByUserAsync(
             userId,
             maxResults,
-            tenantId: _tenantContext.CurrentTenantId?.ToString());
+            tenantId: _tenantContext.CurrentTenantId?.ToString()));
     }
 
     /// <summary>
@@ -330,7 +330,7 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
             tenantId = _tenantContext.CurrentTenantId?.ToString();
         }
 
-        return await _auditLogRepository.GetPagedAsync(
+        var (logs, total) = await _auditLogRepository.GetPagedAsync(
             tenantId: tenantId,
             userId: userId,
             eventType: eventType,
@@ -339,6 +339,7 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
             isSecurityEvent: isSecurityEvent,
             pageNumber: pageNumber,
             pageSize: pageSize);
+        return (DecryptForDisplay(logs), total);
     }
 
     /// <summary>
@@ -395,6 +396,21 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
 
         var protector = _dataProtectionProvider.CreateProtector("AuditSensitiveData", "v1");
         return protector.Protect(plaintext);
+    }
+
+    /// <summary>
+    /// Decrypt the sensitive fields of read records for display; what is stored stays encrypted
+    /// </summary>
+    private OrionAuditLogCollection DecryptForDisplay(OrionAuditLogCollection auditLogs)
+    {
+        foreach (var auditLog in auditLogs)
+        {
+            auditLog.Details = DecryptSensitiveData(auditLog.Details);
+            auditLog.IpAddress = DecryptSensitiveData(auditLog.IpAddress);
+            auditLog.UserAgent = DecryptSensitiveData(auditLog.UserAgent);
+        }
+
+        return auditLogs;
     }
 
     /// <summary>

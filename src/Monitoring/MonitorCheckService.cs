@@ -306,8 +306,8 @@ public class MonitorCheckService : OElite.IOEliteService, IMonitorCheckService
                 result.ErrorMessage = $"HTTP {response.StatusCode}: {response.ReasonPhrase}";
             }
 
-            // Check if response is slow (degraded if > 80% of timeout)
-            if (result.ResponseTimeMs > monitor.TimeoutSeconds * 1000 * 0.8)
+            // Check if a successful response is slow (degraded if > 80% of timeout)
+            if (result.Status == HealthCheckStatus.Success && result.ResponseTimeMs > monitor.TimeoutSeconds * 1000 * 0.8)
             {
                 result.Status = HealthCheckStatus.Degraded;
                 result.Details["SlowResponse"] = true;

@@ -18,7 +18,7 @@ public class AuditTests
     private static IAuditService Audit(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<IAuditService>();
 
     [Fact]
-    public async Task Audit_event_is_read_back_by_entity_for_its_tenant_only_with_details_encrypted()
+    public async Task Audit_event_is_read_back_by_entity_for_its_tenant_only_decrypted_while_stored_encrypted()
     {
         using (var scope = _fixture.Caller("tenant-audit-a", "user-1"))
         {
@@ -32,8 +32,8 @@ public class AuditTests
             Assert.Equal("tenant-audit-a", log.OwnerTenantId.ToString());
             Assert.Equal("user-1", log.UserId);
             Assert.Equal("default", log.Namespace);
-            Assert.NotNull(log.Details);
-            Assert.DoesNotContain("4111", log.Details);
+            Assert.Equal("card 4111", log.Details);
+            Assert.DoesNotContain("4111", (await _fixture.Db.AuditLogs.GetAsync(log.Id))!.Details);
         }
 
         using (var other = _fixture.Caller("tenant-audit-b"))
@@ -43,7 +43,7 @@ public class AuditTests
     }
 
     [Fact]
-    public async Task Security_events_and_created_logs_are_encrypted_and_paged_within_the_tenant()
+    public async Task Security_events_and_created_logs_are_stored_encrypted_and_read_back_decrypted_and_paged_within_the_tenant()
     {
         using var scope = _fixture.Caller("tenant-audit-pages", "user-2");
         var audit = Audit(scope);
@@ -56,19 +56,22 @@ public class AuditTests
         var (security, total) = await audit.GetPagedAsync(tenantId: "tenant-audit-b", isSecurityEvent: true);
         var log = Assert.Single(security);
         Assert.Equal((1L, AuditSeverity.High), (total, log.Severity));
-        Assert.DoesNotContain("10.1.2.3", log.IpAddress);
+        Assert.Equal(("bad password", "10.1.2.3", "curl"), (log.Details, log.IpAddress, log.UserAgent));
+        var stored = await _fixture.Db.AuditLogs.GetAsync(log.Id);
+        Assert.DoesNotContain("10.1.2.3", stored!.IpAddress + stored.UserAgent + stored.Details);
         var (page, all) = await audit.GetPagedAsync(eventType: "Exported", pageNumber: 2, pageSize: 1);
         Assert.Equal(2, all);
         Assert.Single(page);
-        Assert.Equal(3, (await audit.GetByUserAsync("user-2")).Count);
+        var byUser = await audit.GetByUserAsync("user-2");
+        Assert.Equal((3, "10.9.9.9"), (byUser.Count, byUser.Single(l => l.Id == created.Id).IpAddress));
     }
 
     [Fact]
-    public async Task Only_the_owning_tenant_updates_and_only_its_admin_deletes_with_the_deletion_audited()
+    public async Task Only_the_owning_tenant_updates_a_read_log_that_reads_back_decrypted_once_and_only_its_admin_deletes_it()
     {
         OrionAuditLog log;
         using (var scope = _fixture.Caller("tenant-audit-owner", "user-3"))
-            log = await Audit(scope).CreateAsync(new OrionAuditLog { EventType = "Viewed", ResourceType = "Doc", ResourceId = "d-1" });
+            log = await Audit(scope).CreateAsync(new OrionAuditLog { EventType = "Viewed", ResourceType = "Doc", ResourceId = "d-1", IpAddress = "10.0.0.1" });
 
         using (var stranger = _fixture.Caller("tenant-audit-stranger", "user-4", isAdmin: true))
         {
@@ -78,8 +81,11 @@ public class AuditTests
 
         using (var owner = _fixture.Caller("tenant-audit-owner", "user-3"))
         {
-            log.Details = "reviewed";
-            Assert.NotEqual("reviewed", (await Audit(owner).UpdateAsync(log)).Details);
+            var read = Assert.Single(await Audit(owner).GetByEntityAsync("Doc", "d-1"));
+            read.Details = "reviewed";
+            Assert.NotEqual("reviewed", (await Audit(owner).UpdateAsync(read)).Details);
+            var updated = Assert.Single(await Audit(owner).GetByEntityAsync("Doc", "d-1"));
+            Assert.Equal(("reviewed", "10.0.0.1"), (updated.Details, updated.IpAddress));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Audit(owner).DeleteAsync(log.Id));
         }
 
@@ -97,6 +103,7 @@ public class AuditTests
         var audit = Audit(scope);
         var old = await audit.CreateAsync(new OrionAuditLog { EventType = "Old" });
         old.Timestamp = DateTime.UtcNow.AddDays(-40);
+        await _fixture.Db.AuditLogs.ReplaceAsync(old);
         await audit.CreateAsync(new OrionAuditLog { EventType = "New" });
 
         await Assert.ThrowsAsync<ArgumentException>(() => audit.ArchiveOldLogsAsync(DateTime.UtcNow.AddHours(-1)));

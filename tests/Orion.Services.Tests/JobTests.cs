@@ -73,7 +73,7 @@ public class JobTests
         Assert.True(await jobs.RetryJobAsync(failing.Id));
         var retried = await jobs.GetJobAsync(failing.Id);
         Assert.Equal((JobStatus.Pending, 1), (retried!.Status, retried.RetryCount));
-        Assert.Contains(retried, await jobs.GetPendingJobsAsync());
+        Assert.Contains(await jobs.GetPendingJobsAsync(), j => j.Id == failing.Id);
 
         Assert.True(await jobs.CompleteJobAsync(failing.Id, new[] { 1, 2 }));
         Assert.Equal(new[] { 1, 2 }, await jobs.GetJobResultAsync<int[]>(failing.Id));
@@ -120,12 +120,12 @@ public class JobTests
 
         var scheduler = _fixture.Services.GetServices<IHostedService>().OfType<ScheduledJobExecutionService>().Single();
         await scheduler.StartAsync(CancellationToken.None);
-        for (var i = 0; i < 100 && due.Status != JobStatus.Completed; i++)
+        for (var i = 0; i < 100 && (await repository.GetByIdAsync(due.Id))!.Status != JobStatus.Completed; i++)
             await Task.Delay(100);
         await scheduler.StopAsync(CancellationToken.None);
 
-        Assert.Equal(JobStatus.Completed, due.Status);
-        Assert.Equal(JobStatus.Pending, later.Status);
+        Assert.Equal(JobStatus.Completed, (await repository.GetByIdAsync(due.Id))!.Status);
+        Assert.Equal(JobStatus.Pending, (await repository.GetByIdAsync(later.Id))!.Status);
         var next = (await repository.QueryJobsAsync(new JobQuery { TenantId = "tenant-scheduler", Status = JobStatus.Pending }))
             .Single(j => j.Name == "yearly-report");
         Assert.Equal(CronExpressionParser.GetNextOccurrence("0 0 1 1 *", DateTime.UtcNow), next.ScheduledForUtc);

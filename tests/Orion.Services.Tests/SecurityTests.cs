@@ -38,7 +38,7 @@ public class SecurityTests
         var auth = _fixture.Services.GetRequiredService<IApiClientAuthenticationService>();
 
         var result = await auth.AuthenticateApiClientAsync(clientId, "s3cret");
-        Assert.NotNull(client.LastUsedUtc);
+        Assert.NotNull((await _fixture.Db.ApiClients.GetAsync(client.Id))!.LastUsedUtc);
         var rsa = RSA.Create();
         rsa.ImportFromPem(File.ReadAllText(_fixture.Configuration["orion:authentication:jwt:publicKeyPath"]!));
         new JwtSecurityTokenHandler().ValidateToken(result.Token, new TokenValidationParameters

@@ -44,11 +44,7 @@ public class WorkflowDefinitionRepository : Repository<WorkflowDefinition>, IWor
         if (definition == null)
             return false;
 
-        lock (definition)
-        {
-            definition.UsageCount++;
-        }
-
-        return true;
+        definition.UsageCount++;
+        return await Collection.ReplaceAsync(definition);
     }
 }

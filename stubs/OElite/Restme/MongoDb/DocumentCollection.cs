@@ -1,12 +1,17 @@
 // Stand-in for the MongoDB document collection of the OElite base library. No MongoDB server can be
-// had here, so this keeps the stored instances in memory, keyed by their id; it is thread-safe and
-// does not serialise what it stores.
+// had here, so this keeps documents in memory, keyed by their id; it is thread-safe. As a database
+// would, it stores its own copy of what is inserted or replaced and hands each read a copy of its
+// own (of the entity's fields: lists and other objects they hold are shared).
 using System.Collections.Concurrent;
+using System.Reflection;
 
 namespace OElite.Restme.MongoDb;
 
 public class DocumentCollection<T> where T : class
 {
+    private static readonly Func<object, object> CloneFields = (Func<object, object>)Delegate.CreateDelegate(
+        typeof(Func<object, object>), typeof(object).GetMethod(nameof(MemberwiseClone), BindingFlags.Instance | BindingFlags.NonPublic)!);
+
     private readonly ConcurrentDictionary<DbObjectId, T> _documents = new();
     private readonly Func<T, DbObjectId> _idOf;
 
@@ -16,14 +21,14 @@ public class DocumentCollection<T> where T : class
     }
 
     public Task<T?> GetAsync(DbObjectId id) =>
-        Task.FromResult(_documents.TryGetValue(id, out var document) ? document : null);
+        Task.FromResult(_documents.TryGetValue(id, out var document) ? Copy(document) : null);
 
     public Task<List<T>> FindAsync(Func<T, bool> filter) =>
-        Task.FromResult(_documents.Values.Where(filter).ToList());
+        Task.FromResult(_documents.Values.Where(filter).Select(Copy).ToList());
 
     public Task<T> InsertAsync(T entity)
     {
-        if (!_documents.TryAdd(_idOf(entity), entity))
+        if (!_documents.TryAdd(_idOf(entity), Copy(entity)))
             throw new InvalidOperationException($"A document with id {_idOf(entity)} already exists");
         return Task.FromResult(entity);
     }
@@ -34,11 +39,11 @@ public class DocumentCollection<T> where T : class
         var id = _idOf(entity);
         if (upsert)
         {
-            _documents[id] = entity;
+            _documents[id] = Copy(entity);
             return Task.FromResult(true);
         }
 
-        return Task.FromResult(_documents.TryGetValue(id, out var current) && _documents.TryUpdate(id, entity, current));
+        return Task.FromResult(_documents.TryGetValue(id, out var current) && _documents.TryUpdate(id, Copy(entity), current));
     }
 
     public Task<bool> DeleteAsync(DbObjectId id) => Task.FromResult(_documents.TryRemove(id, out _));
@@ -54,4 +59,6 @@ public class DocumentCollection<T> where T : class
 
         return Task.FromResult(removed);
     }
+
+    private static T Copy(T document) => (T)CloneFields(document);
 }
