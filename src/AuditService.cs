@@ -118,10 +118,8 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
         securityEvent.Timestamp = DateTime.UtcNow;
 
         _logger.LogWarning(
-            "Security Event: {EventType} - {Description} - IP: {IpAddress} - User: {UserId} - Tenant: {TenantId}",
+            "Security Event: {EventType} - User: {UserId} - Tenant: {TenantId}",
             securityEvent.EventType,
-            securityEvent.Description,
-            securityEvent.IpAddress,
             securityEvent.UserId,
             securityEvent.TenantId);
 
@@ -213,6 +211,12 @@ public class AuditService : IAuditService, IScopedService, IOEliteService
         {
             throw new UnauthorizedAccessException("Audit log not found or unauthorized");
         }
+
+        // The entry stays with the tenant, application and user it was logged for
+        auditLog.OwnerTenantId = existing.OwnerTenantId;
+        auditLog.OwnerApplicationId = existing.OwnerApplicationId;
+        auditLog.Namespace = existing.Namespace;
+        auditLog.UserId = existing.UserId;
 
         // AUTO ENCRYPT sensitive fields
         if (!string.IsNullOrEmpty(auditLog.IpAddress))

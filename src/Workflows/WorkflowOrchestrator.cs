@@ -69,9 +69,12 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IScopedService
     public async Task<bool> UpdateWorkflowAsync(OrionWorkflow workflow)
     {
         ArgumentNullException.ThrowIfNull(workflow);
-        if (await GetOwnedAsync(workflow.Id) == null)
+        var existing = await GetOwnedAsync(workflow.Id);
+        if (existing == null)
             return false;
 
+        // The workflow stays with the tenant and application that own it
+        (workflow.OwnerTenantId, workflow.OwnerApplicationId) = (existing.OwnerTenantId, existing.OwnerApplicationId);
         workflow.Progress = workflow.Status == WorkflowStatus.Completed ? 100 : Math.Clamp(workflow.Progress, 0, 100);
         await _workflowRepository.UpdateAsync(workflow);
         return true;

@@ -58,6 +58,7 @@ public class AuditTests
         Assert.Equal((1L, AuditSeverity.High), (total, log.Severity));
         Assert.Equal(("bad password", "10.1.2.3", "curl"), (log.Details, log.IpAddress, log.UserAgent));
         var stored = await _fixture.Db.AuditLogs.GetAsync(log.Id);
+        Assert.DoesNotContain(_fixture.Logs.Messages, m => m.Contains("10.1.2.3") || m.Contains("bad password"));
         Assert.DoesNotContain("10.1.2.3", stored!.IpAddress + stored.UserAgent + stored.Details);
         var (page, all) = await audit.GetPagedAsync(eventType: "Exported", pageNumber: 2, pageSize: 1);
         Assert.Equal(2, all);
@@ -83,9 +84,10 @@ public class AuditTests
         {
             var read = Assert.Single(await Audit(owner).GetByEntityAsync("Doc", "d-1"));
             read.Details = "reviewed";
+            (read.OwnerTenantId, read.OwnerApplicationId, read.UserId) = ("tenant-audit-stranger", "app-2", "user-4");
             Assert.NotEqual("reviewed", (await Audit(owner).UpdateAsync(read)).Details);
             var updated = Assert.Single(await Audit(owner).GetByEntityAsync("Doc", "d-1"));
-            Assert.Equal(("reviewed", "10.0.0.1"), (updated.Details, updated.IpAddress));
+            Assert.Equal(("reviewed", "10.0.0.1", "app-1", "user-3"), (updated.Details, updated.IpAddress, updated.OwnerApplicationId.ToString(), updated.UserId));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => Audit(owner).DeleteAsync(log.Id));
         }
 

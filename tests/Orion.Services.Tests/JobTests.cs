@@ -94,6 +94,8 @@ public class JobTests
         Assert.Null(await jobsB.GetJobAsync(job.Id));
         Assert.Equal(0, await jobsB.GetJobResultAsync<int>(job.Id));
         Assert.False(await jobsB.CancelJobAsync((await jobsA.CreateJobAsync("Import")).Id));
+        workflow.OwnerTenantId = "tenant-own-b";
+        Assert.True(await flowsA.UpdateWorkflowAsync(workflow));
         Assert.Null(await flowsB.GetWorkflowAsync(workflow.Id));
         Assert.False(await flowsB.StartWorkflowAsync(workflow.Id));
         Assert.False(await flowsB.CancelWorkflowAsync(workflow.Id));
