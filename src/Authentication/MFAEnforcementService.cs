@@ -2,7 +2,8 @@
  * Decides whether a user must pass a second sign-in factor for an action, and checks the codes
  * they present. Every call reads the user again through the tenant-scoped repository. Three
  * switches read from configuration at construction drive the decision. Enrolment lives in the
- * user's TwoFactorSettings dictionary under the keys "enabled", "secret" and "backupCodes".
+ * user's TwoFactorSettings dictionary under the keys "enabled", "secret" and "backupCodes", and
+ * the time step of the last accepted one-time code under "lastTimeStep".
  * EnforceMFAAsync only reports whether a check is needed; callers verify codes separately through
  * ValidateMFACodeAsync.
  */
@@ -94,7 +95,7 @@ public class MFAEnforcementService : IMFAEnforcementService
         }
 
         // Validate TOTP code
-        return ValidateTOTPCode(user, code);
+        return await ValidateTOTPCode(user, code);
     }
 
     public async Task<MFAResult> EnforceMFAAsync(string userId, string action)
@@ -185,7 +186,7 @@ public class MFAEnforcementService : IMFAEnforcementService
         return billingActions.Any(a => action.ToLower().Contains(a));
     }
 
-    private bool ValidateTOTPCode(Orion.Common.Users.OrionUser user, string code)
+    private async Task<bool> ValidateTOTPCode(Orion.Common.Users.OrionUser user, string code)
     {
         if (string.IsNullOrEmpty(code) || user.TwoFactorSettings == null)
             return false;
@@ -198,10 +199,18 @@ public class MFAEnforcementService : IMFAEnforcementService
             return false;
 
         // The secret is stored Base32-encoded. Otp.NET's Totp runs with its default step, code
-        // length and hash, and the matched time step is discarded.
+        // length and hash. The matched time step is saved on the user, so a code of that step or an
+        // earlier one is refused afterwards.
         var bytes = OtpNet.Base32Encoding.ToBytes(secretBase32);
         var totp = new OtpNet.Totp(bytes);
-        return totp.VerifyTotp(code, out _);
+        if (!totp.VerifyTotp(code, out var timeStep) ||
+            (user.TwoFactorSettings.TryGetValue("lastTimeStep", out var lastTimeStep) && Convert.ToInt64(lastTimeStep) >= timeStep))
+            return false;
+
+        user.TwoFactorSettings["lastTimeStep"] = timeStep;
+        user.UpdatedOnUtc = DateTime.UtcNow;
+        await _userRepository.UpdateAsync(user);
+        return true;
     }
 
     private async Task<bool> ValidateBackupCode(Orion.Common.Users.OrionUser user, string backupCode)

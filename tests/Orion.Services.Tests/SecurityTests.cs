@@ -77,7 +77,7 @@ public class SecurityTests
     }
 
     [Fact]
-    public async Task Mfa_rules_apply_in_order_and_codes_are_checked_with_a_backup_code_working_once()
+    public async Task Mfa_rules_apply_in_order_and_codes_are_checked_with_a_one_time_or_backup_code_working_once()
     {
         var secret = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
         OrionUser User(string id, string? role, bool enrolled) => new()
@@ -105,7 +105,9 @@ public class SecurityTests
         Assert.Equal((true, false, "MFA verification required"), (enforced.Required, enforced.Allowed, enforced.Message));
         Assert.True((await mfa.EnforceMFAAsync("mfa-user", "ViewJobs")).Allowed);
 
-        Assert.True(await mfa.ValidateMFACodeAsync("mfa-user", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp()));
+        var code = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+        Assert.True(await mfa.ValidateMFACodeAsync("mfa-user", code));
+        Assert.False(await mfa.ValidateMFACodeAsync("mfa-user", code));
         Assert.False(await mfa.ValidateMFACodeAsync("mfa-user", "000000x"));
         Assert.False(await mfa.ValidateMFACodeAsync("mfa-admin", "123456"));
         Assert.True(await mfa.ValidateMFACodeAsync("mfa-user", "", "b-1"));
