@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Orion.Common.Jobs;
+using Orion.Common.Jobs.Enums;
 using Orion.Services.Interfaces;
 using OElite;
 
@@ -13,6 +14,7 @@ public class TaskCompositionService : ITaskComposition, IScopedService
     private readonly IJobOrchestrator _jobOrchestrator;
     private readonly IWorkflowOrchestrator _workflowOrchestrator;
     private readonly ILogger<TaskCompositionService> _logger;
+    private readonly TimeSpan _pollInterval = TimeSpan.FromMilliseconds(500);
 
     public TaskCompositionService(
         IJobOrchestrator jobOrchestrator,
@@ -43,12 +45,14 @@ public class TaskCompositionService : ITaskComposition, IScopedService
             createdJobs.Add(createdJob);
         }
 
-        // Start the first job
+        // Start each job once the one before it has completed
         var chainId = $"chain-{Guid.NewGuid().ToString().Substring(0, 8)}";
         
-        if (createdJobs.Any())
+        foreach (var createdJob in createdJobs)
         {
-            await _jobOrchestrator.StartJobAsync(createdJobs[0].Id);
+            await _jobOrchestrator.StartJobAsync(createdJob.Id);
+            if (!await CompletesAsync(createdJob.Id, ct))
+                throw new InvalidOperationException($"Job {createdJob.Id} of chain {chainId} did not complete, so the chain stops");
         }
 
         _logger.LogInformation("Chain {ChainId} created with {Count} jobs", chainId, jobList.Count);
@@ -110,7 +114,14 @@ public class TaskCompositionService : ITaskComposition, IScopedService
             return createdJob;
         });
 
-        await Task.WhenAll(parallelTasks);
+        var parallelJobs = await Task.WhenAll(parallelTasks);
+
+        // The callback follows once every parallel job has completed
+        foreach (var parallelJob in parallelJobs)
+        {
+            if (!await CompletesAsync(parallelJob.Id, ct))
+                throw new InvalidOperationException($"Job {parallelJob.Id} of the chord did not complete, so its callback does not run");
+        }
 
         // Create the callback job
         var callbackJob = await _jobOrchestrator.CreateJobAsync(callback.GetType().Name, callback);
@@ -122,5 +133,17 @@ public class TaskCompositionService : ITaskComposition, IScopedService
         _logger.LogInformation("Chord {ChordId} created with {Count} parallel jobs and callback", chordId, jobList.Count);
         
         return chordId;
+    }
+
+    /// <summary>Waits until the job has ended; true when it completed.</summary>
+    private async Task<bool> CompletesAsync(DbObjectId jobId, CancellationToken ct)
+    {
+        while (true)
+        {
+            var job = await _jobOrchestrator.GetJobAsync(jobId);
+            if (job?.Status is not (JobStatus.Pending or JobStatus.Running))
+                return job?.Status == JobStatus.Completed;
+            await Task.Delay(_pollInterval, ct);
+        }
     }
 }

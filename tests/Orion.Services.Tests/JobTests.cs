@@ -29,29 +29,43 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Chain_starts_only_the_first_job_group_starts_all_and_chord_starts_the_callback_after_the_group()
+    public async Task Chain_runs_its_jobs_one_after_another_group_starts_all_and_chord_calls_back_once_the_group_completed()
     {
-        async Task<List<OrionJob>> Run(Func<ITaskComposition, Task> compose)
+        IServiceScope Caller() => _fixture.Caller("tenant-compose-" + Guid.NewGuid().ToString("N"));
+        async Task<List<OrionJob>> Jobs(IJobOrchestrator jobs, int running)
         {
-            using var scope = _fixture.Caller("tenant-compose-" + Guid.NewGuid().ToString("N"));
-            await compose(scope.ServiceProvider.GetRequiredService<ITaskComposition>());
-            return (await scope.ServiceProvider.GetRequiredService<IJobOrchestrator>().GetJobsAsync()).ToList();
+            for (var i = 0; i < 50 && (await jobs.GetJobsAsync()).Count(j => j.Status == JobStatus.Running) != running; i++)
+                await Task.Delay(100);
+            return (await jobs.GetJobsAsync()).ToList();
         }
 
-        var chain = await Run(c => c.ExecuteChainAsync(new IJob[] { new SendEmail(), new SendEmail(), new Summarise() }));
-        Assert.Equal(3, chain.Count);
-        Assert.Single(chain, j => j.Status == JobStatus.Running);
-        Assert.Contains("a@example.com", chain.First(j => j.JobType == nameof(SendEmail)).Payload);
+        using var chainScope = Caller();
+        var jobs = chainScope.ServiceProvider.GetRequiredService<IJobOrchestrator>();
+        var chain = chainScope.ServiceProvider.GetRequiredService<ITaskComposition>().ExecuteChainAsync(new IJob[] { new SendEmail(), new Summarise() });
+        var started = await Jobs(jobs, 1);
+        var (email, summary) = (started.Single(j => j.JobType == nameof(SendEmail)), started.Single(j => j.JobType == nameof(Summarise)));
+        Assert.Equal((JobStatus.Running, JobStatus.Pending), (email.Status, summary.Status));
+        Assert.Contains("a@example.com", email.Payload);
+        Assert.True(await jobs.CompleteJobAsync(email.Id));
+        Assert.Equal(JobStatus.Running, (await Jobs(jobs, 1)).Single(j => j.Id == summary.Id).Status);
+        Assert.True(await jobs.FailJobAsync(summary.Id, "no data"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => chain);
 
-        var group = await Run(c => c.ExecuteGroupAsync(new IJob[] { new SendEmail(), new Summarise() }));
-        Assert.All(group, j => Assert.Equal(JobStatus.Running, j.Status));
+        using var groupScope = Caller();
+        await groupScope.ServiceProvider.GetRequiredService<ITaskComposition>().ExecuteGroupAsync(new IJob[] { new SendEmail(), new Summarise() });
+        Assert.All(await groupScope.ServiceProvider.GetRequiredService<IJobOrchestrator>().GetJobsAsync(), j => Assert.Equal(JobStatus.Running, j.Status));
 
-        var chord = await Run(c => c.ExecuteChordAsync(new IJob[] { new SendEmail(), new SendEmail() }, new Summarise()));
-        Assert.Equal(3, chord.Count);
-        Assert.All(chord, j => Assert.Equal(JobStatus.Running, j.Status));
-        Assert.Single(chord, j => j.JobType == nameof(Summarise));
+        using var chordScope = Caller();
+        jobs = chordScope.ServiceProvider.GetRequiredService<IJobOrchestrator>();
+        var chord = chordScope.ServiceProvider.GetRequiredService<ITaskComposition>().ExecuteChordAsync(new IJob[] { new SendEmail(), new SendEmail() }, new Summarise());
+        var group = await Jobs(jobs, 2);
+        Assert.Equal(2, group.Count);
+        foreach (var job in group)
+            Assert.True(await jobs.CompleteJobAsync(job.Id));
+        await chord;
+        Assert.Equal(JobStatus.Running, Assert.Single(await jobs.GetJobsAsync(), j => j.JobType == nameof(Summarise)).Status);
 
-        await Assert.ThrowsAsync<ArgumentException>(() => Run(c => c.ExecuteChainAsync(Array.Empty<IJob>())));
+        await Assert.ThrowsAsync<ArgumentException>(() => chainScope.ServiceProvider.GetRequiredService<ITaskComposition>().ExecuteChainAsync(Array.Empty<IJob>()));
     }
 
     [Fact]
