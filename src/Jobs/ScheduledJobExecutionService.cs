@@ -17,7 +17,8 @@ namespace Orion.Services.Jobs
         private readonly ILogger<ScheduledJobExecutionService> _logger;
         private readonly IServiceProvider _serviceProvider;
         private readonly TimeSpan _pollInterval = TimeSpan.FromSeconds(10);
-        private readonly SemaphoreSlim _executionSemaphore = new SemaphoreSlim(5); // Max 5 concurrent jobs
+        private const int MaxConcurrentJobs = 5;
+        private readonly SemaphoreSlim _executionSemaphore = new SemaphoreSlim(MaxConcurrentJobs);
 
         public ScheduledJobExecutionService(
             ILogger<ScheduledJobExecutionService> logger,
@@ -180,14 +181,15 @@ namespace Orion.Services.Jobs
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to reschedule recurring job {JobId}", job.Id);
+                throw;
             }
         }
 
         private async Task HandleJobFailureAsync(OrionJob job, IJobRepository jobRepository)
         {
-            job.RetryCount++;
             if (job.RetryCount < job.MaxRetries)
             {
+                job.RetryCount++;
                 // Reschedule with exponential backoff
                 var delay = TimeSpan.FromSeconds(Math.Pow(2, job.RetryCount));
                 job.ScheduledForUtc = DateTime.UtcNow.Add(delay);
@@ -215,13 +217,15 @@ namespace Orion.Services.Jobs
         {
             _logger.LogInformation("Scheduled Job Execution Service is stopping");
             
+            var slotsTaken = 0;
             try
             {
                 using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
                 
-                // Wait for any active executions to complete
-                await _executionSemaphore.WaitAsync(linkedCts.Token);
+                // Wait for all active executions to complete by taking every slot
+                for (; slotsTaken < MaxConcurrentJobs; slotsTaken++)
+                    await _executionSemaphore.WaitAsync(linkedCts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -229,11 +233,19 @@ namespace Orion.Services.Jobs
             }
             finally
             {
-                _executionSemaphore.Dispose();
+                // Hand the slots back, so the service runs jobs again when it is started again
+                if (slotsTaken > 0)
+                    _executionSemaphore.Release(slotsTaken);
             }
 
             await base.StopAsync(cancellationToken);
             _logger.LogInformation("Scheduled Job Execution Service shutdown complete");
+        }
+
+        public override void Dispose()
+        {
+            _executionSemaphore.Dispose();
+            base.Dispose();
         }
     }
 }

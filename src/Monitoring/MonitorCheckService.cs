@@ -285,7 +285,7 @@ public class MonitorCheckService : OElite.IOEliteService, IMonitorCheckService
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(monitor.TimeoutSeconds));
             using var request = new HttpRequestMessage(HttpMethod.Get, monitor.Url);
 
-            var response = await _httpClient.SendAsync(request, cts.Token);
+            using var response = await _httpClient.SendAsync(request, cts.Token);
             stopwatch.Stop();
 
             result.ResponseTimeMs = stopwatch.ElapsedMilliseconds;

@@ -524,6 +524,7 @@ public class WorkflowDefinitionService : IWorkflowDefinitionService, IOEliteServ
         catch (JsonException jsonEx)
         {
             _logger.LogWarning(jsonEx, "Invalid workflow definition JSON for {WorkflowDefinitionId}", definition.WorkflowDefinitionId);
+            throw new ArgumentException("Definition is not valid workflow definition JSON", nameof(definition), jsonEx);
         }
     }
 
