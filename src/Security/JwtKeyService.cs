@@ -109,7 +109,7 @@ public class JwtKeyService : IJwtKeyService
     {
         if (keyText.Contains("BEGIN ", StringComparison.OrdinalIgnoreCase))
         {
-            rsa.ImportFromPem(keyText.AsSpan());
+            rsa.ImportFromPem(keyText);
         }
         else
         {

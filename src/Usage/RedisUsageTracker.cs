@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using StackExchange.Redis;
@@ -109,9 +108,8 @@ public class RedisUsageTracker : IUsageTracker
     public async Task<bool> IsLimitExceededAsync(string tenantId, string resourceType, long currentUsage)
     {
         var limits = await GetLimitsAsync(tenantId);
-        var key = $"{resourceType}";
-        
-        if (!limits.TryGetValue(key, out var limit))
+
+        if (!limits.TryGetValue(resourceType, out var limit))
         {
             return false; // No limit set
         }
