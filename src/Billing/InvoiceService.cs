@@ -251,8 +251,8 @@ public class InvoiceService : IInvoiceService
 
     private string GenerateInvoiceNumber(string tenantId)
     {
-        var yearMonth = DateTime.UtcNow.ToString("yyyyMMdd");
+        var date = DateTime.UtcNow.ToString("yyyyMMdd");
         var random = new Random().Next(1000, 9999);
-        return $"INV-{tenantId.ToUpper()}-{yearMonth}-{random}";
+        return $"INV-{tenantId.ToUpper()}-{date}-{random}";
     }
 }
